@@ -1,0 +1,3 @@
+namespace BribeRio.Recovery.App.ViewModels;
+
+public enum FolderKind { All, Volume, Folder, Deep, DeepType, Unknown }
