@@ -13,6 +13,6 @@ public interface IAllocationMap
     /// <paramref name="absoluteOffset"/>.</summary>
     bool IsAllocated(long absoluteOffset);
 
-    /// <summary>Volume-relative free extents.</summary>
+    /// <summary>Absolute free extents.</summary>
     IEnumerable<Extent> FreeExtents();
 }

@@ -12,20 +12,3 @@ public interface IRandomReader
     /// </summary>
     long? Length { get; }
 }
-
-/// <summary>
-/// One parser per family (not per extension).
-/// </summary>
-public interface IFormatParser
-{
-    string Key { get; }
-    bool MatchesHeader(ReadOnlySpan<byte> head);
-
-    /// <summary>
-    /// Decide the extent. <paramref name="limit"/> is exclusive and marks where
-    /// the next carved item begins; never return a larger length.
-    /// </summary>
-    FormatResult Parse(IRandomReader reader, long limit);
-
-    long MaxLength { get; }
-}

@@ -362,6 +362,7 @@ public static class WindowsDevices
 public sealed class RawDeviceSource : IBlockSource, IDisposable
 {
     private readonly SafeFileHandle _handle;
+    private static readonly ArrayPool<byte> Pool = ArrayPool<byte>.Shared;
 
     public RawDeviceSource(string path, string displayName, SourceKind kind, int diskNumber)
     {

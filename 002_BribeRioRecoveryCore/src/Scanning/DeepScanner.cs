@@ -211,8 +211,8 @@ internal sealed class DeepScanner
             {
                 long allocated = bm.CountAllocatedBytes(offset, res.Length);
                 // Example: 100 of 4096 bytes allocated gives Good.
-                item.Prospect = allocated == 0 ? Prospect.Excellent
-                    : allocated >= res.Length ? Prospect.Poor : Prospect.Good;
+                item.Prospect = allocated == 0 ? Prospect.Good
+                    : allocated >= res.Length ? Prospect.Overwritten : Prospect.Good;
                 if (allocated >= res.Length && !_ctx.Options.DeepScanFreeSpaceOnly)
                 {
                     item.IsDeleted = false;

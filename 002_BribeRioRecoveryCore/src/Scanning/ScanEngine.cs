@@ -40,7 +40,7 @@ public sealed class ScanEngine
     /// Empty until Run creates the context.
     /// </summary>
     public IReadOnlyList<RecoveredItem> Items => _ctx?.All ?? [];
-    public ScanPhase Phase { get; private set; } = ScanPhase.Idle;
+    public ScanPhase Phase { get; private set; } = ScanPhase.Preparing;
     public bool QuickScanDone { get; private set; }
     public bool CheckDone { get; private set; }
 
@@ -233,7 +233,7 @@ public sealed class ScanEngine
         var ctx = _ctx!;
         // Sorting by first offset makes the reads move forward through the source.
         var pending = ctx.All
-            .Where(i => i.Origin == ItemOrigin.FileSystem && i.Integrity == Integrity.Good && i.IsDeleted)
+            .Where(i => i.Origin == ItemOrigin.FileSystem && i.Prospect == Prospect.Good && i.IsDeleted)
             .OrderBy(i => i.FirstOffset)
             .ToList();
         var batch = new List<RecoveredItem>();

@@ -336,8 +336,8 @@ internal sealed class ExFatVolume
                     // is Good, if all are allocated it is Overwritten, and a mix is Partial. One
                     // allocated cluster out of 4 gives Partial.
                     long inUse = chain.Count(IsAllocated);
-                    item.Prospect = chain.Count < need ? Prospect.Partial :
-                        inUse == 0 ? Prospect.Good : inUse >= chain.Count ? Prospect.Overwritten : Prospect.Partial;
+                    item.Prospect = chain.Count < need ? Prospect.PartlyOverwritten :
+                        inUse == 0 ? Prospect.Good : inUse >= chain.Count ? Prospect.Overwritten : Prospect.PartlyOverwritten;
                 }
                 else item.Prospect = Prospect.Good;
             }

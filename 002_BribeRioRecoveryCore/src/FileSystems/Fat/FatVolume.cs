@@ -368,7 +368,7 @@ internal sealed class FatVolume
                         if (!IsFree(c)) used++;
                     }
                     item.Extents = ToExtents(list, size);
-                    item.Prospect = used == 0 ? Prospect.Good : used >= needed ? Prospect.Overwritten : Prospect.Partial;
+                    item.Prospect = used == 0 ? Prospect.Good : used >= needed ? Prospect.Overwritten : Prospect.PartlyOverwritten;
                     if (needed > 1) item.Flags |= ItemFlags.ContiguityAssumed;
                 }
             }

@@ -620,7 +620,7 @@ internal sealed class NtfsVolume
             if (c.Sparse) item.Flags |= ItemFlags.Sparse;
             if (c.InUse) item.Prospect = Prospect.Good;
             else if (clustersSeen == 0) item.Prospect = c.DataSize == 0 ? Prospect.Good : Prospect.Unknown;
-            else item.Prospect = allocatedClusters == 0 ? Prospect.Good : allocatedClusters >= clustersSeen ? Prospect.Overwritten : Prospect.Uncertain;
+            else item.Prospect = allocatedClusters == 0 ? Prospect.Good : allocatedClusters >= clustersSeen ? Prospect.Overwritten : Prospect.PartlyOverwritten;
             if (badRun) { item.Integrity = Integrity.Damaged; item.IntegrityNote = "CLUSTER_OUT_OF_RANGE"; }
         }
         if (c.Encrypted) { item.Flags |= ItemFlags.Encrypted; item.Integrity = Integrity.Unsupported; item.IntegrityNote = "EFS"; }

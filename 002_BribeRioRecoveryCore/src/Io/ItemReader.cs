@@ -1,0 +1,86 @@
+using BribeRio.Recovery.Core.Content;
+
+namespace BribeRio.Recovery.Core.Io;
+
+/// <summary>
+/// The bytes of one recovered item: file positions are mapped through its extents onto the
+/// source. Sparse extents read as zeros, resident data is served from the item itself, and
+/// bytes past a smaller, nonzero ValidLength read as zeros. With a <see cref="TolerantReader"/>
+/// unreadable sectors read as zeros too; without one, read errors are thrown.
+/// </summary>
+public sealed class ItemReader : IRandomReader
+{
+    private readonly IBlockSource _source;
+    private readonly RecoveredItem _item;
+    private readonly TolerantReader? _reader;
+
+    public ItemReader(IBlockSource source, RecoveredItem item, TolerantReader? reader)
+    {
+        _source = source;
+        _item = item;
+        _reader = reader;
+    }
+
+    public long? Length => _item.Size;
+
+    public int ReadAt(long pos, Span<byte> buffer)
+    {
+        if (pos < 0 || pos >= _item.Size) return 0;
+        var dst = buffer[..(int)Math.Min(buffer.Length, _item.Size - pos)];
+        int done;
+        if (_item.ResidentData is { } data)
+        {
+            done = (int)Math.Clamp(data.Length - pos, 0, dst.Length);
+            data.AsSpan((int)pos, done).CopyTo(dst);
+        }
+        else
+        {
+            done = ReadExtents(pos, dst);
+        }
+        long valid = _item.ValidLength;
+        if (valid > 0 && valid < _item.Size && pos + done > valid)
+            dst[(int)Math.Max(0, valid - pos)..done].Clear();
+        return done;
+    }
+
+    private int ReadExtents(long pos, Span<byte> dst)
+    {
+        int done = 0;
+        long start = 0;
+        foreach (var e in _item.Extents)
+        {
+            if (done == dst.Length) break;
+            long at = pos + done;
+            if (at >= start + e.Length) { start += e.Length; continue; }
+            long inside = at - start;
+            int n = (int)Math.Min(dst.Length - done, e.Length - inside);
+            var part = dst.Slice(done, n);
+            if (e.IsSparse)
+            {
+                part.Clear();
+            }
+            else
+            {
+                int got = ReadSource(e.Offset + inside, part);
+                // The source ends inside this extent: the item ends there too.
+                if (got < n) return done + got;
+            }
+            done += n;
+            start += e.Length;
+        }
+        return done;
+    }
+
+    private int ReadSource(long offset, Span<byte> buffer)
+    {
+        if (_reader is not null) return _reader.Read(offset, buffer);
+        int done = 0;
+        while (done < buffer.Length)
+        {
+            int n = _source.Read(offset + done, buffer[done..]);
+            if (n <= 0) break;
+            done += n;
+        }
+        return done;
+    }
+}
