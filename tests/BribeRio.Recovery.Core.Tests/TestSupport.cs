@@ -166,3 +166,40 @@ internal static class Samples
         s.Write(Encoding.UTF8.GetBytes(text));
     }
 }
+
+/// <summary>Parser input from memory, with or without a known length.</summary>
+internal sealed class BytesReader(byte[] data, bool knownLength = true) : IRandomReader
+{
+    public long? Length => knownLength ? data.Length : null;
+
+    public int ReadAt(long pos, Span<byte> buffer)
+    {
+        if (pos >= data.Length) return 0;
+        int n = (int)Math.Min(buffer.Length, data.Length - pos);
+        data.AsSpan((int)pos, n).CopyTo(buffer);
+        return n;
+    }
+}
+
+/// <summary>A source in memory whose reads throw IOException inside [BadStart, BadEnd).</summary>
+internal sealed class FlakySource(byte[] data, long badStart = 0, long badEnd = 0) : IBlockSource
+{
+    public long Length => data.Length;
+    public int SectorSize => 512;
+    public string Identity { get; init; } = "memory:flaky";
+    public string DisplayName => "flaky";
+    public SourceKind Kind => SourceKind.Memory;
+    public List<long> Reads { get; } = [];
+
+    public int Read(long offset, Span<byte> buffer)
+    {
+        if (offset >= data.Length) return 0;
+        int n = (int)Math.Min(buffer.Length, data.Length - offset);
+        if (offset < badEnd && offset + n > badStart) throw new IOException("bad sector");
+        Reads.Add(offset);
+        data.AsSpan((int)offset, n).CopyTo(buffer);
+        return n;
+    }
+
+    public void Dispose() { }
+}

@@ -44,6 +44,7 @@ internal sealed class ZipParser : IFormatParser
             p = next;
         }
         if (locals.Count == 0) return null;
+        if (p + 4 > end) return Overrun(c, reader, p, end, locals);
 
         // The central directory should follow the last local entry. If something else stands
         // there, the end record is searched for and the directory it points to is read.
