@@ -7,12 +7,17 @@ namespace BribeRio.Recovery.Core.Io;
 /// source. Sparse extents read as zeros, resident data is served from the item itself, and
 /// bytes past a smaller, nonzero ValidLength read as zeros. With a <see cref="TolerantReader"/>
 /// unreadable sectors read as zeros too; without one, read errors are thrown.
+/// NTFS-compressed items read decompressed, one compression unit at a time: a unit whose
+/// clusters are all on the disk is stored as is, one that ends in a sparse run holds LZNT1
+/// data, an all-sparse one is zeros.
 /// </summary>
 public sealed class ItemReader : IRandomReader
 {
     private readonly IBlockSource _source;
     private readonly RecoveredItem _item;
     private readonly TolerantReader? _reader;
+    private byte[]? _unit;
+    private long _unitIndex = -1;
 
     public ItemReader(IBlockSource source, RecoveredItem item, TolerantReader? reader)
     {
@@ -32,6 +37,10 @@ public sealed class ItemReader : IRandomReader
         {
             done = (int)Math.Clamp(data.Length - pos, 0, dst.Length);
             data.AsSpan((int)pos, done).CopyTo(dst);
+        }
+        else if ((_item.Flags & ItemFlags.Compressed) != 0 && _item.CompressionUnitBytes > 0)
+        {
+            done = ReadCompressed(pos, dst);
         }
         else
         {
@@ -69,6 +78,51 @@ public sealed class ItemReader : IRandomReader
             start += e.Length;
         }
         return done;
+    }
+
+    private int ReadCompressed(long pos, Span<byte> dst)
+    {
+        int size = _item.CompressionUnitBytes;
+        for (int done = 0; done < dst.Length;)
+        {
+            long u = (pos + done) / size;
+            int inside = (int)(pos + done - u * size);
+            int n = Math.Min(dst.Length - done, size - inside);
+            Unit(u).AsSpan(inside, n).CopyTo(dst[done..]);
+            done += n;
+        }
+        return dst.Length;
+    }
+
+    /// <summary>The plain bytes of compression unit <paramref name="u"/>; the last one is kept,
+    /// so reading a unit piece by piece decodes it once.</summary>
+    private byte[] Unit(long u)
+    {
+        int size = _item.CompressionUnitBytes;
+        if (_unitIndex == u) return _unit!;
+        var unit = _unit ??= new byte[size];
+        Array.Clear(unit);
+        long start = u * size, at = 0, real = 0;
+        // The unit's bytes that lie on the disk; in a compressed unit they come before its
+        // sparse tail.
+        foreach (var e in _item.Extents)
+        {
+            long from = Math.Max(at, start), to = Math.Min(at + e.Length, start + size);
+            if (from < to && !e.IsSparse) real += to - from;
+            at += e.Length;
+        }
+        if (real == size)
+        {
+            ReadExtents(start, unit);
+        }
+        else if (real > 0)
+        {
+            var packed = new byte[real];
+            ReadExtents(start, packed);
+            Lznt1.Decompress(packed, unit);
+        }
+        _unitIndex = u;
+        return unit;
     }
 
     private int ReadSource(long offset, Span<byte> buffer)
