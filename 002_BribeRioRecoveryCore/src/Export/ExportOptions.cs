@@ -52,6 +52,12 @@ public sealed class ReportTexts
     public required string DeepScanFolder { get; init; }
     public required string Footer { get; init; }
 
+    /// <summary>Why a file was saved with limitations; {0} of ReadErrors is a byte count.</summary>
+    public required string ProblemDamaged { get; init; }
+    public required string ProblemTruncated { get; init; }
+    public required string ProblemOverwritten { get; init; }
+    public required string ProblemReadErrors { get; init; }
+
     public static ReportTexts German { get; } = new()
     {
         Culture = "de-DE",
@@ -74,6 +80,10 @@ public sealed class ReportTexts
         StatusFailed = "Nicht gespeichert",
         DeepScanFolder = "Tiefenscan",
         Footer = "Erstellt mit BribeRio Recovery – ein kostenloses Werkzeug von BribeRio",
+        ProblemDamaged = "Inhalt beschädigt",
+        ProblemTruncated = "nur bis zur gespeicherten Größe lesbar",
+        ProblemOverwritten = "Datenblöcke teilweise oder ganz überschrieben",
+        ProblemReadErrors = "Lesefehler: {0} Bytes als Nullen gespeichert",
     };
 
     public static ReportTexts English { get; } = new()
@@ -98,5 +108,9 @@ public sealed class ReportTexts
         StatusFailed = "Not saved",
         DeepScanFolder = "Deep scan",
         Footer = "Created with BribeRio Recovery – a free tool by BribeRio",
+        ProblemDamaged = "content damaged",
+        ProblemTruncated = "readable only up to the stored size",
+        ProblemOverwritten = "data blocks partly or wholly overwritten",
+        ProblemReadErrors = "read errors: {0} bytes saved as zeros",
     };
 }
