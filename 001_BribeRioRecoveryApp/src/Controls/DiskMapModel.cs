@@ -131,9 +131,9 @@ public sealed class DiskMapModel
     {
         // Carved items always go to Carved, whatever their prospect; ExtentStrip picks its colour
         // by the same rule.
-        float[] raster = item.Origin == ItemOrigin.Carved
+        float[] raster = item.Origin == ItemOrigin.DeepScan
             ? Carved
-            : item.Prospect == Prospect.Partial || item.Prospect == Prospect.Overwritten ? Partial : Good;
+            : item.Prospect == Prospect.PartlyOverwritten || item.Prospect == Prospect.Overwritten ? Partial : Good;
 
         // Only deleted items are drawn on the map.
         if (!item.IsDeleted) return;
@@ -191,9 +191,9 @@ public sealed class ExtentStrip : FrameworkElement
         // never sees zero.
         double X(long off) => Math.Clamp((off - start) / (double)len * w, 0, w);
 
-        var brush = new SolidColorBrush(item.Origin == ItemOrigin.Carved
+        var brush = new SolidColorBrush(item.Origin == ItemOrigin.DeepScan
             ? Color.FromRgb(124, 58, 237)
-            : item.Prospect == Prospect.Partial || item.Prospect == Prospect.Overwritten
+            : item.Prospect == Prospect.PartlyOverwritten || item.Prospect == Prospect.Overwritten
                 ? Color.FromRgb(217, 119, 6)
                 : Color.FromRgb(21, 128, 61));
 

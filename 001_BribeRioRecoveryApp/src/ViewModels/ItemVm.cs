@@ -35,7 +35,7 @@ public sealed partial class ItemVm : ObservableObject
         get
         {
             // bez ścieżki NTFS znamy jedynie typ pliku
-            if (Item.Origin == ItemOrigin.Carved)
+            if (Item.Origin == ItemOrigin.DeepScan)
                 return Loc.T("files.deep") + " › " + Item.Extension.ToUpperInvariant();
             if (!string.IsNullOrEmpty(Item.Folder))
                 return "/" + Item.Folder;
@@ -52,11 +52,11 @@ public sealed partial class ItemVm : ObservableObject
             // recovery state. Encrypted outranks overwritten, and verified shows only if nothing
             // worse applies.
             if (!Item.IsDeleted) return "existing";
-            if (Item.Integrity is Integrity.Encrypted) return "encrypted";
+            if (Item.Integrity is Integrity.Unsupported) return "encrypted";
             if (Item.Prospect is Prospect.Overwritten) return "overwritten";
             if (Item.Integrity is Integrity.Damaged) return "damaged";
-            if (Item.Prospect is Prospect.Partial) return "partial";
-            if (Item.Integrity is Integrity.Verified) return "verified";
+            if (Item.Prospect is Prospect.PartlyOverwritten) return "partial";
+            if (Item.Integrity is Integrity.Valid) return "verified";
             if (Item.Prospect is Prospect.Good) return "good";
             return "unchecked";
         }
@@ -66,11 +66,11 @@ public sealed partial class ItemVm : ObservableObject
 
     public static string IconFor(FileCategory c) => c switch
     {
-        FileCategory.Photos => "I.Photo",
-        FileCategory.Documents or FileCategory.Pdf => "I.Doc",
-        FileCategory.Spreadsheets => "I.Sheet",
-        FileCategory.Presentations => "I.Slides",
-        FileCategory.Archives => "I.Archive",
+        FileCategory.Image => "I.Photo",
+        FileCategory.Document or FileCategory.Pdf => "I.Doc",
+        FileCategory.Spreadsheet => "I.Sheet",
+        FileCategory.Presentation => "I.Slides",
+        FileCategory.Archive => "I.Archive",
         FileCategory.Audio => "I.Audio",
         FileCategory.Video => "I.Video",
         FileCategory.Text => "I.Text",

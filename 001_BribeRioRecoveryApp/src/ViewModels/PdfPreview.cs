@@ -5,9 +5,7 @@ using System.Windows.Media.Imaging;
 using CommunityToolkit.Mvvm.ComponentModel;
 using BribeRio.Recovery.App.Infrastructure;
 using BribeRio.Recovery.Core;
-using BribeRio.Recovery.Core.Carving;
 using BribeRio.Recovery.Core.Devices;
-using BribeRio.Recovery.Core.Recovery;
 
 // PDF page count + an actual first-page bitmap.  WinRT PdfDocument (Windows.Data.Pdf) is built
 // into Windows and needs no install or admin.  PdfPreview.Render blocks on the async render

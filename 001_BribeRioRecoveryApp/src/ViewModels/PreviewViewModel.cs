@@ -290,7 +290,7 @@ public sealed partial class PreviewViewModel : ObservableObject
         var rows = new List<DetailRow> { new(Loc.T("details.size"), Fmt.Size(item.Size) + "  (" + Fmt.Number(item.Size) + " B)") };
         if (item.ModifiedUtc is not null) rows.Add(new(Loc.T("details.modified"), Fmt.Date(item.ModifiedUtc, item.TimesAreLocal)));
         if (item.CreatedUtc is not null) rows.Add(new(Loc.T("details.created"), Fmt.Date(item.CreatedUtc, item.TimesAreLocal)));
-        rows.Add(new(Loc.T("details.origin"), vm.OriginText + (item.Origin == ItemOrigin.LiveNtfs ? " · " + FsTypeNames.Name(item.FileSystem) : "")));
+        rows.Add(new(Loc.T("details.origin"), vm.OriginText + (item.Origin == ItemOrigin.FileSystem ? " · " + FsTypeNames.Name(item.FileSystem) : "")));
         // Sparse extents hold no data and are not counted. The row is omitted when the count is
         // zero.
         var fragments = item.Extents.Count(e => !e.IsSparse);
@@ -307,7 +307,7 @@ public sealed partial class PreviewViewModel : ObservableObject
         };
 
         var notes = new List<string>();
-        foreach (var flag in new[] { ItemFlags.AltStream, ItemFlags.Compressed, ItemFlags.Encrypted, ItemFlags.Reparse, ItemFlags.Sparse, ItemFlags.System, ItemFlags.Hidden })
+        foreach (var flag in new[] { ItemFlags.NameIncomplete, ItemFlags.NameGuessed, ItemFlags.FolderUnknown, ItemFlags.ContiguityAssumed, ItemFlags.HighWordGuessed, ItemFlags.Compressed, ItemFlags.ConfirmedByDeepScan })
             if ((item.Flags & flag) != 0) notes.Add(Loc.T("flag." + flag));
         Notes = notes;
 

@@ -451,7 +451,7 @@ public sealed partial class StartViewModel : ObservableObject
                     meta = Loc.T("start.imageFile");
                     icon = "I.Image";
                     break;
-                case SourceKind.PhysicalDrive:
+                case SourceKind.PhysicalDisk:
                 {
                     // A missing device is raised as an IOException so that the catch below shows
                     // the source-not-found message.

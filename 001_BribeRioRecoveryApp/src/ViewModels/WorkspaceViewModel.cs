@@ -143,7 +143,7 @@ public sealed partial class WorkspaceViewModel : ObservableObject, IDisposable
     public void Run()
     {
         IsRunning = true;
-        Task.Run(() => _engine.Run(_cts));
+        Task.Run(() => _engine.Run(_cts.Token)).ContinueWith(_ => Post(OnScanEnded));
     }
 
     // ---------- thread → UI ----------
@@ -225,7 +225,7 @@ public sealed partial class WorkspaceViewModel : ObservableObject, IDisposable
             ProgressText = Loc.F("progress.speed", pct,
                 Fmt.Size((long)p.BytesPerSecond), Fmt.Duration(eta));
         }
-        else if (_phase is ScanPhase.Journal or ScanPhase.Metadata)
+        else if (_phase is ScanPhase.CheckingFiles or ScanPhase.ReadingFileSystem)
         {
             ProgressText = Loc.F("progress.items", Fmt.Number(p.Done), Fmt.Number(p.Total));
         }
@@ -246,7 +246,7 @@ public sealed partial class WorkspaceViewModel : ObservableObject, IDisposable
         Map.Touch();
 
         if (_phase != ScanPhase.Cancelled)
-            _phase = ScanPhase.Done;
+            _phase = ScanPhase.Finished;
         UpdateProgressText();
         Progress = 1;
 
