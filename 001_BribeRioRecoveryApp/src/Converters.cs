@@ -58,3 +58,13 @@ public sealed class BoldConverter : IValueConverter
 
     public object ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture) => throw new NotSupportedException();
 }
+
+/// <summary>Formats the first value (a Loc text with placeholders) with the others, in the
+/// language's culture, so the result follows a language switch.</summary>
+public sealed class FormatConverter : IMultiValueConverter
+{
+    public object Convert(object?[] values, Type targetType, object? parameter, CultureInfo culture)
+        => values.Length > 0 && values[0] is string format ? string.Format(Loc.Instance.Culture, format, values[1..]) : "";
+
+    public object[] ConvertBack(object? value, Type[] targetTypes, object? parameter, CultureInfo culture) => throw new NotSupportedException();
+}

@@ -17,6 +17,9 @@ public sealed partial class DoneViewModel : ObservableObject
 
     public ExportSummary Summary { get; }
 
+    /// <summary>Files that were written, completely or with limitations.</summary>
+    public int Recovered => Summary.Saved + Summary.Partial;
+
     [RelayCommand]
     private void OpenFolder() => MainViewModel.OpenUrl(Summary.RootFolder);
 

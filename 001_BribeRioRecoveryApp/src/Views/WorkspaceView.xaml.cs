@@ -18,6 +18,8 @@ public partial class WorkspaceView : UserControl
 
     private void OnMapClick(object? sender, MapRangeEventArgs e) => Vm?.OnMapClick(e);
 
+    private void OnSort(object sender, RoutedEventArgs e) => Vm?.SortBy((string)((FrameworkElement)sender).Tag);
+
     private void OnLatestEnter(object sender, MouseEventArgs e) => Vm?.HoverLatest((ItemVm)((FrameworkElement)sender).DataContext);
 
     private void OnLatestLeave(object sender, MouseEventArgs e) => Vm?.HoverLatest(null!);
