@@ -126,15 +126,5 @@ public sealed class ItemReader : IRandomReader
     }
 
     private int ReadSource(long offset, Span<byte> buffer)
-    {
-        if (_reader is not null) return _reader.Read(offset, buffer);
-        int done = 0;
-        while (done < buffer.Length)
-        {
-            int n = _source.Read(offset + done, buffer[done..]);
-            if (n <= 0) break;
-            done += n;
-        }
-        return done;
-    }
+        => _reader?.Read(offset, buffer) ?? TolerantReader.ReadFully(_source, offset, buffer);
 }

@@ -18,21 +18,27 @@ public sealed class TolerantReader
     public int Read(long offset, Span<byte> buffer)
     {
         int want = (int)Math.Clamp(_source.Length - offset, 0, buffer.Length);
-        int done = 0;
         try
         {
-            while (done < want)
-            {
-                int n = _source.Read(offset + done, buffer[done..want]);
-                if (n <= 0) break;
-                done += n;
-            }
-            return done;
+            return ReadFully(_source, offset, buffer[..want]);
         }
         catch (IOException)
         {
-            return done + ReadBySector(offset + done, buffer[done..want]);
+            return ReadBySector(offset, buffer[..want]);
         }
+    }
+
+    /// <summary>Reads until the buffer is full or the source ends; read errors are thrown.</summary>
+    internal static int ReadFully(IBlockSource source, long offset, Span<byte> buffer)
+    {
+        int done = 0;
+        while (done < buffer.Length)
+        {
+            int n = source.Read(offset + done, buffer[done..]);
+            if (n <= 0) break;
+            done += n;
+        }
+        return done;
     }
 
     private int ReadBySector(long offset, Span<byte> buffer)
@@ -49,14 +55,7 @@ public sealed class TolerantReader
             bool bad = false;
             try
             {
-                int got = 0;
-                while (got < len)
-                {
-                    int n = _source.Read(at + got, piece[got..]);
-                    if (n <= 0) break;
-                    got += n;
-                }
-                piece[got..].Clear();
+                piece[ReadFully(_source, at, piece)..].Clear();
             }
             catch (IOException)
             {

@@ -97,13 +97,7 @@ public static class PartitionReader
     private static byte[] ReadBytes(IBlockSource source, long offset, int count)
     {
         var buf = new byte[count];
-        int done = 0;
-        while (done < count)
-        {
-            int n = source.Read(offset + done, buf.AsSpan(done));
-            if (n <= 0) break;
-            done += n;
-        }
+        TolerantReader.ReadFully(source, offset, buf);
         return buf;
     }
 
