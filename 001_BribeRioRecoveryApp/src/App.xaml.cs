@@ -6,7 +6,7 @@ namespace BribeRio.Recovery.App;
 public partial class App : Application
 {
     /// <summary>
-    /// "--lang en" keeps the language of the copy that restarted this one as administrator;
+    /// "--lang de" or "--lang en" keeps the language of the copy that restarted this one as administrator;
     /// "--select disk:N" or "--select vol:X" selects the drive it had selected.
     /// </summary>
     protected override void OnStartup(StartupEventArgs e)

@@ -527,12 +527,7 @@ public sealed partial class StartViewModel : ObservableObject
             _ => "",
         };
         // The selected language goes along so the elevated copy keeps it.
-        var args = preselect;
-        // Only English is passed on. When German is selected, no language flag is added.
-        if (!Loc.Instance.IsGerman)
-        {
-            args += " --lang en";
-        }
+        var args = preselect + " --lang " + Loc.Instance.Language;
         try
         {
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(exePath, args) { UseShellExecute = true, Verb = "runas" });
