@@ -90,6 +90,17 @@ public class NtfsScanTests
             Tool.Patch(Path, Record(number) + 0x16, BitConverter.GetBytes(f));
         }
 
+        /// <summary>Copies the record into the free record <paramref name="extension"/> as its
+        /// extension, then turns the base record's $DATA into an $ATTRIBUTE_LIST: the stream with
+        /// its VCN 0 and size now lives in the extension record only.</summary>
+        public void MoveDataToExtension(long number, long extension)
+        {
+            var rec = Bytes(Record(number), RecordSize);
+            Tool.Patch(Path, Record(extension), rec);
+            Tool.Patch(Path, Record(extension) + 0x20, BitConverter.GetBytes((ulong)number));
+            Tool.Patch(Path, Record(number) + Attribute(rec, 0x80)!.Value, BitConverter.GetBytes(0x20u));
+        }
+
         public void SetParent(long number, long parent)
         {
             var rec = Bytes(Record(number), RecordSize);
@@ -124,6 +135,23 @@ public class NtfsScanTests
         var goneItem = Assert.Single(items, i => i.IsDeleted);
         Assert.Equal(("gone.png", "", Prospect.Good), (goneItem.Name, goneItem.Folder, goneItem.Prospect));
         Assert.Equal(gone, Scan.ReadBack(img.Path, goneItem));
+    }
+
+    [Fact]
+    public void StreamWhoseFirstSegmentLivesInAnExtensionRecordKeepsItsSize()
+    {
+        using var dir = new TempDir();
+        byte[] content = Samples.Random(20000, 51);
+        var img = new NtfsImage(dir, ("frag.bin", content));
+        long f = img.Find("frag.bin");
+        img.Delete(f);
+        img.MoveDataToExtension(f, 30);
+
+        var (_, items) = Scan.Run(img.Path, Scan.Quick());
+
+        var item = Assert.Single(items);
+        Assert.Equal(("frag.bin", 20000L), (item.Name, item.Size));
+        Assert.Equal(content, Scan.ReadBack(img.Path, item));
     }
 
     [Fact]

@@ -69,8 +69,9 @@ public static class TargetGuard
             if (root0.Length >= 2 && root0[1] == ':' &&
                 raw.Identity.EndsWith(root0[..2], StringComparison.OrdinalIgnoreCase))
                 return new TargetCheck(TargetVerdict.SameDevice, free, need);
-            // This result returns before the space check, so free space is not judged here.
-            if (layout.Count > 0)
+            // Another partition of the same disk does not block, unless it has too little space:
+            // then the space check below answers.
+            if (layout.Count > 0 && !(free is long room && room < need))
                 return new TargetCheck(TargetVerdict.SameDiskOtherPartition, free, need);
         }
 

@@ -354,6 +354,8 @@ internal sealed class NtfsVolume
     private sealed class Fragment
     {
         public long StartVcn;
+        // The stream size, carried only by the segment starting at VCN 0.
+        public long DataSize;
         public List<(long Lcn, long Count)> Runs = new();
     }
 
@@ -391,10 +393,10 @@ internal sealed class NtfsVolume
         if (baseRecord != 0)
         {
             // Extension record — collect data runs for the base record.
-            if (TryGetUnnamedData(rec, out var runs, out long vcn, out _))
+            if (TryGetUnnamedData(rec, out var runs, out long vcn, out long size))
             {
                 if (!_extFragments.TryGetValue(baseRecord, out var list)) _extFragments[baseRecord] = list = new();
-                list.Add(((ushort)(baseRef >> 48), new Fragment { StartVcn = vcn, Runs = runs }));
+                list.Add(((ushort)(baseRef >> 48), new Fragment { StartVcn = vcn, Runs = runs, DataSize = size }));
             }
             return;
         }
@@ -542,7 +544,11 @@ internal sealed class NtfsVolume
             if (_extFragments.TryGetValue(fc.Record, out var ext))
                 foreach (var (seq, fr) in ext)
                     if ((seq == fc.Seq || seq + 1 == fc.Seq || seq == 0) && !fragments.Any(x => x.StartVcn == fr.StartVcn))
+                    {
                         fragments.Add(fr);
+                        // The base record had no VCN 0 segment, so the stream size comes from this one.
+                        if (fr.StartVcn == 0) fc.DataSize = fr.DataSize;
+                    }
             fragments.Sort((a, b) => a.StartVcn.CompareTo(b.StartVcn));
             var item = BuildItem(fc, fragments, path, unknown);
             if (item is not null) _ctx.Emit(item);
