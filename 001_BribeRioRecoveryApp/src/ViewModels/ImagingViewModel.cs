@@ -19,6 +19,7 @@ public sealed partial class ImagingViewModel : ObservableObject
     private readonly IBlockSource _source;
     private readonly PauseGate _pause = new();
     private CancellationTokenSource? _cts;
+    private Task<ImagingResult>? _run;
 
     public DiskMapModel Map { get; } = new();
     public string SourceTitle { get; }
@@ -126,7 +127,7 @@ public sealed partial class ImagingViewModel : ObservableObject
 
         try
         {
-            var result = await Task.Run(() => imager.Run(_source, TargetPath, _pause, progress, _cts.Token));
+            var result = await (_run = Task.Run(() => imager.Run(_source, TargetPath, _pause, progress, _cts.Token)));
             Sha = result.Sha256;
             // Start stays available until a run reports Completed.
             IsDone = result.Completed;
@@ -167,9 +168,8 @@ public sealed partial class ImagingViewModel : ObservableObject
         _cts?.Cancel();
         _pause.Resume();
         var src = _source;
-        // Navigation doesn't wait. The cancelled run gets one second before its source is disposed
-        // under it.
-        _ = Task.Run(async () => { await Task.Delay(1000); src.Dispose(); });
+        // Navigation doesn't wait. The source is disposed once the cancelled run has let go of it.
+        _ = (_run ?? Task.CompletedTask).ContinueWith(_ => src.Dispose());
         _main.GoStart();
     }
 

@@ -65,9 +65,11 @@ public sealed partial class PreviewViewModel : ObservableObject
         Image = null; Text = null; Hex = null; PageInfo = null;
         Message = item is null ? Loc.T("preview.select") : null;
         RefreshDetails();
+        // Set before the early return too: a cleared selection ends the indicator of a load it
+        // cancelled, whose finally leaves IsLoading to this call.
+        IsLoading = item is not null;
         if (item is null) return;
 
-        IsLoading = true;
         try
         {
             var result = await Task.Run(() => Build(item, cts.Token), cts.Token);
@@ -144,7 +146,7 @@ public sealed partial class PreviewViewModel : ObservableObject
                         var sampleLen = (int)Math.Min(item.Size, 96 * 1024);
                         var sample = new byte[sampleLen];
                         reader.ReadAt(0, sample);
-                        return new Built(null, DecodeText(sample), hex, null);
+                        return new Built(null, DecodeText(sample, whole: sampleLen == item.Size), hex, null);
                     }
                     break;
             }
@@ -189,7 +191,7 @@ public sealed partial class PreviewViewModel : ObservableObject
         return printable >= head.Length * 0.95;
     }
 
-    private static string DecodeText(byte[] bytes)
+    private static string DecodeText(byte[] bytes, bool whole)
     {
         // A UTF-16 byte order mark selects the matching endianness and is skipped.
         if (bytes.Length >= 2 && bytes[0] == 0xFF && bytes[1] == 0xFE) return Encoding.Unicode.GetString(bytes, 2, bytes.Length - 2);
@@ -197,8 +199,12 @@ public sealed partial class PreviewViewModel : ObservableObject
         try
         {
             // Strict UTF-8 throws on invalid bytes. Latin1 maps every byte, so it serves as a
-            // fallback that cannot fail. TrimStart drops a UTF-8 byte order mark.
-            return new UTF8Encoding(false, throwOnInvalidBytes: true).GetString(bytes).TrimStart('\uFEFF');
+            // fallback that cannot fail. TrimStart drops a UTF-8 byte order mark. A sample cut from
+            // a longer file may end inside a character: without flush those last bytes are held
+            // back instead of thrown on.
+            var chars = new char[bytes.Length];
+            int n = new UTF8Encoding(false, throwOnInvalidBytes: true).GetDecoder().GetChars(bytes, 0, bytes.Length, chars, 0, flush: whole);
+            return new string(chars, 0, n).TrimStart('\uFEFF');
         }
         catch (DecoderFallbackException)
         {

@@ -480,7 +480,7 @@ public sealed partial class StartViewModel : ObservableObject
             Error = Loc.T("start.err.access");
             return;
         }
-        catch (Exception ex) when (ex is IOException or ArgumentException)
+        catch (Exception ex) when (ex is IOException or ArgumentException or System.ComponentModel.Win32Exception)
         {
             Error = Loc.F("start.err.sessionSource", data.SourceName);
             return;

@@ -22,6 +22,8 @@ public sealed partial class WorkspaceViewModel : ObservableObject, IDisposable
     private readonly ScanResumeState? _resume;
     private readonly ScanEngine _engine;
     private readonly CancellationTokenSource _cts = new();
+    // The engine run and an export read Source; Dispose closes it once both have ended.
+    private Task _engineRun = Task.CompletedTask, _exportRun = Task.CompletedTask;
     /// <summary>
     /// Filled from the engine thread by Post and drained only on the UI thread by Pump, so bound
     /// collections are touched only there.
@@ -32,7 +34,7 @@ public sealed partial class WorkspaceViewModel : ObservableObject, IDisposable
     private readonly List<ItemVm> _all = [];
     private readonly Dictionary<long, ItemVm> _byId = [];
     private readonly HashSet<string> _expanded = [];
-    private ScanProgressInfo _lastProgress;
+    private StrongBox<ScanProgressInfo> _lastProgress = new();
     private ScanPhase _phase;
     private string _phaseDetail = "";
     private DateTime _lastTreeBuild = DateTime.MinValue;
@@ -143,7 +145,7 @@ public sealed partial class WorkspaceViewModel : ObservableObject, IDisposable
     public void Run()
     {
         IsRunning = true;
-        Task.Run(() => _engine.Run(_cts.Token)).ContinueWith(_ => Post(OnScanEnded));
+        (_engineRun = Task.Run(() => _engine.Run(_cts.Token))).ContinueWith(_ => Post(OnScanEnded));
     }
 
     // ---------- thread → UI ----------
@@ -192,7 +194,7 @@ public sealed partial class WorkspaceViewModel : ObservableObject, IDisposable
             phase = Loc.T("phase.paused") + " · " + phase;
         PhaseText = phase;
 
-        ScanProgressInfo p = _lastProgress;
+        ScanProgressInfo p = _lastProgress.Value;
         // Progress is shown only while it belongs to the current phase; right after a phase switch
         // the last report still comes from the previous phase.
         if (!IsRunning || p.Total <= 0 || p.Phase != _phase)
@@ -780,8 +782,10 @@ public sealed partial class WorkspaceViewModel : ObservableObject, IDisposable
 
         try
         {
-            ExportSummary summary = await Task.Run(() =>
+            var export = Task.Run(() =>
                 new RecoveryExporter().Export(Source, items, options, progress, _exportCts.Token));
+            _exportRun = export;
+            ExportSummary summary = await export;
             _main.ShowDone(summary);
         }
         catch (OperationCanceledException)
@@ -917,13 +921,9 @@ public sealed partial class WorkspaceViewModel : ObservableObject, IDisposable
         _engine.Pause.Resume();
         _cts.Cancel();
         _exportCts?.Cancel();
-        // Wait a moment until the engine has let go of its streams; then close.
+        // Close once the engine and an export have let go of the source.
         IBlockSource source = Source;
-        Task.Run(async () =>
-        {
-            await Task.Delay(1500);
-            source.Dispose();
-        });
+        Task.WhenAll(_engineRun, _exportRun).ContinueWith(_ => source.Dispose());
     }
 
     // The engine calls from a background thread; list changes are posted to the UI thread.
@@ -947,8 +947,9 @@ public sealed partial class WorkspaceViewModel : ObservableObject, IDisposable
 
         public void OnProgress(ScanProgressInfo progress)
         {
-            // Stored without posting; the timer reads the latest value on each tick.
-            vm._lastProgress = progress;
+            // Stored without posting; the timer reads the latest value on each tick. Each report
+            // gets its own box, so the timer never reads a mix of two reports.
+            vm._lastProgress = new(progress);
             vm.Map.HeadOffset = progress.CurrentOffset;
         }
 
