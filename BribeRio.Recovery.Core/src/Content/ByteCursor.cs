@@ -8,7 +8,7 @@ namespace BribeRio.Recovery.Core.Content;
 /// </summary>
 internal sealed class ByteCursor
 {
-    private readonly IRandomReader _r;
+    private readonly IRandomReader _reader;
     private readonly byte[] _buf;
     private int _bufLen;
     /// <summary>
@@ -17,9 +17,9 @@ internal sealed class ByteCursor
     private long _bufStart = -1;
 
     public ByteCursor(IRandomReader reader, int bufferSize = 256 * 1024)
-    { _r = reader; _buf = new byte[bufferSize]; }
+    { _reader = reader; _buf = new byte[bufferSize]; }
 
-    public IRandomReader Reader => _r;
+    public IRandomReader Reader => _reader;
 
     /// <summary>
     /// Returns the byte as 0–255, or −1 when the position is negative or past readable data.
@@ -36,10 +36,10 @@ internal sealed class ByteCursor
     private bool Fill(long pos)
     {
         _bufStart = pos;
-        _bufLen = _r.ReadAt(pos, _buf);
+        _bufLen = _reader.ReadAt(pos, _buf);
         // ReadAt may hand back bytes past the declared length. Clamping hides them, and Max(0, …)
         // keeps a position beyond the end at zero rather than negative.
-        if (_r.Length is { } len)
+        if (_reader.Length is { } len)
             _bufLen = (int)Math.Min(_bufLen, Math.Max(0, len - pos));
         return _bufLen > 0;
     }

@@ -117,7 +117,7 @@ public static class WindowsDevices
         string vendor = "", model = "", serial = "";
         var bus = BusKind.Unknown;
         bool removable = false;
-        bool? nominalRate = null;
+        bool? seekPenalty = null;
 
         // STORAGE_DEVICE_DESCRIPTOR: STORAGE_PROPERTY_QUERY (12 Byte) + 36(+) Byte
         var query = new byte[12];
@@ -154,7 +154,7 @@ public static class WindowsDevices
             // Byte 8 holds the seek-penalty flag. The value stays null when the device gives no
             // answer, which keeps "unknown" distinct from false.
             if (DeviceIoControl(h, IoctlStorageQueryProperty, q, q.Length, o, o.Length, out int r, 0) && r >= 9)
-                nominalRate = o[8] != 0;
+                seekPenalty = o[8] != 0;
         }
 
         // DISK_GEOMETRY_EX
@@ -170,7 +170,7 @@ public static class WindowsDevices
         var device = new DeviceInfo
         {
             Number = number, Vendor = vendor, Model = model, Serial = serial,
-            Bus = bus, Removable = removable, IncursSeekPenalty = nominalRate,
+            Bus = bus, Removable = removable, IncursSeekPenalty = seekPenalty,
             Size = size, SectorSize = sectorSize > 0 ? sectorSize : 512, PartitionStyle = ""
         };
 
@@ -189,7 +189,7 @@ public static class WindowsDevices
                 var e = layout.AsSpan(DriveLayoutHeader + i * EntryLen, EntryLen);
                 // Entry offsets: start at 8, length at 16, number at 24, and the MBR type byte or
                 // GPT type GUID at 32.
-                long off = BinaryPrimitives.ReadInt64LittleEndian(e[.. ][8..]);
+                long off = BinaryPrimitives.ReadInt64LittleEndian(e[8..]);
                 long len = BinaryPrimitives.ReadInt64LittleEndian(e[16..]);
                 int num = BinaryPrimitives.ReadInt32LittleEndian(e[24..]);
                 if (len <= 0) continue;

@@ -64,10 +64,10 @@ public static class TargetGuard
             if (raw.Kind == SourceKind.PhysicalDisk)
                 return new TargetCheck(TargetVerdict.SameDevice, free, need);
             var layout = WindowsDevices.DiskExtents(raw.Identity);
-            var root0 = Path.GetPathRoot(Path.GetFullPath(probe)) ?? "";
+            var targetRoot = Path.GetPathRoot(Path.GetFullPath(probe)) ?? "";
             // Same volume as the image itself: always overlap danger.
-            if (root0.Length >= 2 && root0[1] == ':' &&
-                raw.Identity.EndsWith(root0[..2], StringComparison.OrdinalIgnoreCase))
+            if (targetRoot.Length >= 2 && targetRoot[1] == ':' &&
+                raw.Identity.EndsWith(targetRoot[..2], StringComparison.OrdinalIgnoreCase))
                 return new TargetCheck(TargetVerdict.SameDevice, free, need);
             // Another partition of the same disk does not block, unless it has too little space:
             // then the space check below answers.

@@ -87,7 +87,7 @@ public sealed class DiskImager
                 {
                     // Save the map before blocking, so a process that ends while paused resumes
                     // from here.
-                    SaveMap(mapPath, map!, done, result, false, null);
+                    SaveMap(mapPath, map, done, result, false, null);
                     fs.Flush();
                     pause.Wait(token);
                 }
@@ -105,20 +105,20 @@ public sealed class DiskImager
                 if (mapClock.ElapsedMilliseconds > 3000)
                 {
                     fs.Flush();
-                    SaveMap(mapPath, map!, done, result, false, null);
+                    SaveMap(mapPath, map, done, result, false, null);
                     mapClock.Restart();
                 }
             }
             fs.Flush(flushToDisk: true);
             result.Completed = true;
             result.Sha256 = Convert.ToHexStringLower(hasher.GetHashAndReset());
-            SaveMap(mapPath, map!, done, result, true, result.Sha256);
+            SaveMap(mapPath, map, done, result, true, result.Sha256);
         }
         catch (OperationCanceledException)
         {
             // A cancel records progress and rethrows, so no result is returned.
             fs.Flush();
-            SaveMap(mapPath, map!, done, result, false, null);
+            SaveMap(mapPath, map, done, result, false, null);
             throw;
         }
         result.Bytes = done;

@@ -23,7 +23,7 @@ internal sealed class DeepScanner
 
     private readonly ScanContext _ctx;
     private readonly IReadOnlyList<VolumeInfo> _volumes;
-    private readonly IReadOnlyList<Content.IFormatParser> _parsers;
+    private readonly IReadOnlyList<IFormatParser> _parsers;
     private readonly Dictionary<long, RecoveredItem> _knownStarts;
     private readonly Dictionary<string, int> _counters = [];
 
@@ -119,7 +119,7 @@ internal sealed class DeepScanner
                             break;
                         }
                         var win = new SourceWindow(_ctx.Source, off, p.MaxLength, _ctx.Reader);
-                        Content.FormatResult? res;
+                        FormatResult? res;
                         // These failures count as no match, and the next parser is tried. Other
                         // exceptions end the run.
                         try { res = p.Parse(win, win.Limit); }
@@ -167,7 +167,7 @@ internal sealed class DeepScanner
         _ctx.Progress(ScanPhase.DeepScan, total, total, Position, 0, force: true);
     }
 
-    private void Emit(long offset, Content.FormatResult res)
+    private void Emit(long offset, FormatResult res)
     {
         var ext = res.Extension;
         var prefix = ext switch

@@ -17,7 +17,7 @@ internal sealed class ScanContext
     /// <summary>
     /// This holds the last id issued. The first id handed out is firstId + 1.
     /// </summary>
-    private long _nextId;
+    private long _lastId;
 
     public ScanContext(IBlockSource source, ScanOptions options, IScanListener listener, PauseGate pause, CancellationToken token, long firstId = 0)
     {
@@ -26,7 +26,7 @@ internal sealed class ScanContext
         Listener = listener;
         Pause = pause;
         Token = token;
-        _nextId = firstId;
+        _lastId = firstId;
         Reader = new TolerantReader(source);
         // Unreadable ranges reach the listener as they are met.
         Reader.BadRange += (o, l) => listener.OnReadError(o, l);
@@ -41,7 +41,7 @@ internal sealed class ScanContext
     public List<RecoveredItem> All { get; } = [];
 
     /// <summary>Last item id handed out so far (a resumed scan continues after it).</summary>
-    public long LastId => _nextId;
+    public long LastId => _lastId;
 
     /// <summary>Check for cancellation and pause at points a reader passes through.</summary>
     public void Checkpoint()
@@ -73,7 +73,7 @@ internal sealed class ScanContext
     /// <summary>Publish a discovered item, giving it the next id.</summary>
     public void Emit(RecoveredItem item)
     {
-        item.Id = Interlocked.Increment(ref _nextId);
+        item.Id = Interlocked.Increment(ref _lastId);
         All.Add(item);
         _batch.Add(item);
         // The 120 ms limit is checked only when an item arrives. A quiet stretch keeps a partial

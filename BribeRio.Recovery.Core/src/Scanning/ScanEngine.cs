@@ -145,7 +145,7 @@ public sealed class ScanEngine
                 Index = p.Index,
                 Offset = p.Offset,
                 Length = p.Length,
-                FileSystem = fs == default(FsType) ? FsType.Raw : fs,
+                FileSystem = fs == FsType.Unknown ? FsType.Raw : fs,
                 PartitionType = p.TypeName,
                 Label = p.Name
             });

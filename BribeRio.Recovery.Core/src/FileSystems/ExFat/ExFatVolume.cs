@@ -71,9 +71,8 @@ internal sealed class ExFatVolume
         _fat = new uint[fatBytes.Length / 4];
         for (int i = 0; i < _fat.Length; i++)
             _fat[i] = BinaryPrimitives.ReadUInt32LittleEndian(fatBytes.AsSpan(i * 4));
-        bool _c;
         // The root is read up to 65536 clusters or 256 MB, whichever is fewer.
-        var rootChain = FatChain(_rootCluster, Math.Min(65536, MaxDirectoryBytes / ClusterSize), out _c);
+        var rootChain = FatChain(_rootCluster, Math.Min(65536, MaxDirectoryBytes / ClusterSize), out _);
         byte[] root = ReadClusters(rootChain);
         // Find the allocation bitmap + label in the root before judging anything.
         for (int o = 0; o + 32 <= root.Length; o += 32)
@@ -87,7 +86,7 @@ internal sealed class ExFatVolume
                 long bl = (long)BinaryPrimitives.ReadUInt64LittleEndian(root.AsSpan(o + 24));
                 // There is one bit per cluster, so 1000 clusters need at most 125 bytes.
                 bl = Math.Clamp(bl, 0, ((long)ClusterCount + 7) / 8);
-                var bChain = FatChain(bc, (bl + ClusterSize - 1) / ClusterSize, out _c);
+                var bChain = FatChain(bc, (bl + ClusterSize - 1) / ClusterSize, out _);
                 // If the FAT chain is empty or too short, the bitmap is read as consecutive
                 // clusters from bc.
                 if (bChain.Count == 0 || (bl + ClusterSize - 1) / ClusterSize > bChain.Count)
@@ -276,7 +275,7 @@ internal sealed class ExFatVolume
 
             // Everything under a deleted directory is reported as deleted, even if its own set is
             // live.
-            bool childView = deleted || deletedParent;
+            bool childDeleted = deleted || deletedParent;
             long metaOffset = EntryOffset(dirClusters, pos - secondaryCount * 32);
 
             long need = (allocSize + ClusterSize - 1) / ClusterSize;
@@ -287,20 +286,20 @@ internal sealed class ExFatVolume
                     string childPath = path.Length == 0 ? entryName : path + "/" + entryName;
                     // A directory with zero length is still read as one cluster. The read is
                     // capped at 256 MB.
-                    var childChain = ResolveChain(firstCluster, Math.Clamp(need, 1, MaxDirectoryBytes / ClusterSize), noChain, childView, out _);
+                    var childChain = ResolveChain(firstCluster, Math.Clamp(need, 1, MaxDirectoryBytes / ClusterSize), noChain, childDeleted, out _);
                     if (childChain.Count == 0) continue;
                     var child = ReadClusters(childChain);
                     // A deleted directory's clusters may have been reused. Walk it only if at
                     // least 90% of its entries are known types.
-                    if (childView && !LooksLikeDirectory(child)) continue;
-                    Walk(child, childChain, childPath, childView, depth + 1);
+                    if (childDeleted && !LooksLikeDirectory(child)) continue;
+                    Walk(child, childChain, childPath, childDeleted, depth + 1);
                 }
                 continue;
             }
 
             // Live directories are walked anyway, so deleted files inside them are still found.
-            if (!childView && !_ctx.Options.IncludeExistingFiles) continue;
-            DateTime? modified = ExFatTime(BinaryPrimitives.ReadUInt32LittleEndian(dir.AsSpan(pos - secondaryCount * 32 + 12)), dir[pos - secondaryCount * 32 + 21], dir[pos - secondaryCount * 32 + 23], out bool isLocal);
+            if (!childDeleted && !_ctx.Options.IncludeExistingFiles) continue;
+            DateTime? modified = ExFatTime(BinaryPrimitives.ReadUInt32LittleEndian(dir.AsSpan(pos - secondaryCount * 32 + 12)), dir[pos - secondaryCount * 32 + 21], dir[pos - secondaryCount * 32 + 23], out bool isUtc);
             DateTime? created = ExFatTime(BinaryPrimitives.ReadUInt32LittleEndian(dir.AsSpan(pos - secondaryCount * 32 + 8)), dir[pos - secondaryCount * 32 + 20], dir[pos - secondaryCount * 32 + 22], out _);
             DateTime? accessed = ExFatTime(BinaryPrimitives.ReadUInt32LittleEndian(dir.AsSpan(pos - secondaryCount * 32 + 16)), 0, dir[pos - secondaryCount * 32 + 24], out _);
             var item = new RecoveredItem
@@ -312,25 +311,25 @@ internal sealed class ExFatVolume
                 FileSystem = FsType.ExFat,
                 Size = allocSize,
                 ValidLength = valid,
-                IsDeleted = childView,
+                IsDeleted = childDeleted,
                 Origin = ItemOrigin.FileSystem,
                 ModifiedUtc = modified,
                 CreatedUtc = created,
                 AccessedUtc = accessed,
-                TimesAreLocal = !isLocal,
+                TimesAreLocal = !isUtc,
                 MetadataOffset = metaOffset
             };
-            if (!childView) item.Flags |= ItemFlags.Existing;
+            if (!childDeleted) item.Flags |= ItemFlags.Existing;
             if (!sumOk) item.IntegrityNote = "ENTRY_CHECKSUM";
             // A zero-length file has nothing to read, so it is rated recoverable as it stands.
             if (allocSize == 0) { item.Prospect = Prospect.Good; item.Integrity = Integrity.Valid; item.IntegrityNote = "EMPTY"; }
             else if (firstCluster is < 2 || firstCluster > MaxCluster) { item.Prospect = Prospect.Overwritten; item.Integrity = Integrity.Damaged; item.IntegrityNote = "CLUSTER_OUT_OF_RANGE"; }
             else
             {
-                var chain = ResolveChain(firstCluster, need, noChain, childView, out bool assumed);
+                var chain = ResolveChain(firstCluster, need, noChain, childDeleted, out bool assumed);
                 if (assumed) item.Flags |= ItemFlags.ContiguityAssumed;
                 item.Extents = ToExtents(chain, allocSize);
-                if (childView)
+                if (childDeleted)
                 {
                     // If the chain is short the file is Partial. If no cluster is allocated now it
                     // is Good, if all are allocated it is Overwritten, and a mix is Partial. One

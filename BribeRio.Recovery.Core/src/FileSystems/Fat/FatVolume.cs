@@ -301,9 +301,9 @@ internal sealed class FatVolume
                     }
                     else
                     {
-                        var (data, runs2) = ReadDeletedDirectory(start);
+                        var (data, childRuns) = ReadDeletedDirectory(start);
                         if (data != null)
-                            WalkDirectory(data, runs2, childPath, false, true, depth + 1);
+                            WalkDirectory(data, childRuns, childPath, false, true, depth + 1);
                     }
                 }
                 continue;
@@ -347,7 +347,7 @@ internal sealed class FatVolume
             else
             {
                 var needed = (size + ClusterSize - 1) / ClusterSize;
-                start = ResolveDeletedStart(hi, lo, needed, item.Extension, ref item);
+                start = ResolveDeletedStart(hi, lo, needed, item.Extension, item);
                 if (start < 2 || (long)start + needed - 1 > MaxCluster)
                 {
                     item.Prospect = Prospect.Overwritten;
@@ -514,25 +514,25 @@ internal sealed class FatVolume
     private static byte? GuessCameraLetter(byte[] s)
     {
         bool Digits(string t) => t.All(char.IsAsciiDigit);
-        var head4 = System.Text.Encoding.ASCII.GetString(s, 1, 7);
-        var ext = System.Text.Encoding.ASCII.GetString(s, 8, 3).Trim().ToUpperInvariant();
+        var rest = Encoding.ASCII.GetString(s, 1, 7);
+        var ext = Encoding.ASCII.GetString(s, 8, 3).Trim().ToUpperInvariant();
         if (ext is not ("JPG" or "JPE" or "MP4" or "CR2" or "ARW" or "ORF" or "NEF" or "HEI"
             or "RAF" or "RW2" or "DNG" or "MOV" or "AVI" or "MTS" or "THM")) return null;
 
         // IMG_nnnn
-        if (head4.StartsWith("MG_", StringComparison.Ordinal) && Digits(head4[3..])) return (byte)'I';
+        if (rest.StartsWith("MG_", StringComparison.Ordinal) && Digits(rest[3..])) return (byte)'I';
         // DSC_nnnn, DSCNnnnn, DSCFnnnn
-        if (head4.StartsWith("SC_", StringComparison.Ordinal) && Digits(head4[3..])) return (byte)'D';
-        if (head4.StartsWith("SCN", StringComparison.Ordinal) && Digits(head4[3..])) return (byte)'D';
-        if (head4.StartsWith("SCF", StringComparison.Ordinal) && Digits(head4[3..])) return (byte)'D';
+        if (rest.StartsWith("SC_", StringComparison.Ordinal) && Digits(rest[3..])) return (byte)'D';
+        if (rest.StartsWith("SCN", StringComparison.Ordinal) && Digits(rest[3..])) return (byte)'D';
+        if (rest.StartsWith("SCF", StringComparison.Ordinal) && Digits(rest[3..])) return (byte)'D';
         // MVI_nnnn
-        if (head4.StartsWith("VI_", StringComparison.Ordinal) && Digits(head4[3..])) return (byte)'M';
+        if (rest.StartsWith("VI_", StringComparison.Ordinal) && Digits(rest[3..])) return (byte)'M';
         // VID_nnnn
-        if (head4.StartsWith("ID_", StringComparison.Ordinal) && Digits(head4[3..])) return (byte)'V';
+        if (rest.StartsWith("ID_", StringComparison.Ordinal) && Digits(rest[3..])) return (byte)'V';
         // GOPRnnnn
-        if (head4.StartsWith("OPR", StringComparison.Ordinal) && Digits(head4[3..])) return (byte)'G';
+        if (rest.StartsWith("OPR", StringComparison.Ordinal) && Digits(rest[3..])) return (byte)'G';
         // DJI_nnnn
-        if (head4.StartsWith("JI_", StringComparison.Ordinal) && Digits(head4[3..])) return (byte)'D';
+        if (rest.StartsWith("JI_", StringComparison.Ordinal) && Digits(rest[3..])) return (byte)'D';
         return null;
     }
 
@@ -543,8 +543,8 @@ internal sealed class FatVolume
     {
         var basis = OemBasis(longName);
         if (basis.Length < 2) return true;
-        var seventh = shortBytes[1];
-        return seventh == basis[1] || seventh == (byte)'~' || seventh == (byte)'_';
+        var second = shortBytes[1];
+        return second == basis[1] || second == (byte)'~' || second == (byte)'_';
     }
 
     /// <summary>8.3 basis of a long name with spaces and dots removed, upper-cased, OEM bytes.</summary>
@@ -554,9 +554,9 @@ internal sealed class FatVolume
         return Oem.GetBytes(sb);
     }
 
-    private static string DecodeLfn(byte[][] entries)
+    private static string? DecodeLfn(byte[][] entries)
     {
-        var sb = new System.Text.StringBuilder();
+        var sb = new StringBuilder();
         for (var e = entries.Length - 1; e >= 0; e--)
         {
             var le = entries[e];
@@ -566,13 +566,13 @@ internal sealed class FatVolume
                 for (var i = 0; i < count; i++)
                 {
                     var ch = (char)BinaryPrimitives.ReadUInt16LittleEndian(le.AsSpan(start + i * 2));
-                    if (ch == 0) { return sb.Length > 0 ? sb.ToString() : null!; }
+                    if (ch == 0) { return sb.Length > 0 ? sb.ToString() : null; }
                     if (ch == 0xFFFF) continue;
                     sb.Append(ch);
                 }
             }
         }
-        return sb.Length > 0 ? sb.ToString() : null!;
+        return sb.Length > 0 ? sb.ToString() : null;
     }
 
     private static byte LfnChecksum(byte[] shortName)
@@ -588,7 +588,7 @@ internal sealed class FatVolume
     /// low word alone does not match the file's signature, try every high word and prefer a
     /// candidate whose header matches the extension and whose clusters are still free.
     /// </summary>
-    private uint ResolveDeletedStart(uint hi, uint lo, long clusters, string? ext, ref RecoveredItem item)
+    private uint ResolveDeletedStart(uint hi, uint lo, long clusters, string? ext, RecoveredItem item)
     {
         bool? Header(uint start)
         {

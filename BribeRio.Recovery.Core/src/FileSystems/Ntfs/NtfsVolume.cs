@@ -405,7 +405,7 @@ internal sealed class NtfsVolume
         if (recordNo < 16 && recordNo != 5) return;
 
         string? name = null;
-        int nameNs = -1;
+        int nameRank = -1;
         long parentRef = 0;
         ushort parentSeq = 0;
         DateTime? fnC = null, fnM = null, fnA = null;
@@ -436,9 +436,9 @@ internal sealed class NtfsVolume
                             // Win32 names (1 or 3) beat POSIX (0), which beats DOS-only (2). Among
                             // equal ranks the first name seen stays.
                             int rank = ns is 1 or 3 ? 3 : ns == 0 ? 2 : 1;
-                            if (rank > nameNs)
+                            if (rank > nameRank)
                             {
-                                nameNs = rank;
+                                nameRank = rank;
                                 name = Encoding.Unicode.GetString(rec, p + 66, nLen * 2);
                                 ulong pr = BinaryPrimitives.ReadUInt64LittleEndian(rec.AsSpan(p));
                                 parentRef = (long)pr & 0xFFFFFFFFFFFF;
