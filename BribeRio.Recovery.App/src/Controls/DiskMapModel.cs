@@ -117,7 +117,7 @@ public sealed class DiskMapModel
                 long end = Math.Min(v.Offset + v.Length, (long)((b + 1) * bucket));
                 if (end <= start) continue;
                 long allocatedBytes = v.Allocation.CountAllocatedBytes(start, end - start);
-                Allocated[b] = (float)Math.Min(1, allocatedBytes / bucket + 0.0);
+                Allocated[b] = (float)Math.Min(1, allocatedBytes / bucket);
             }
         }
         Touch();
@@ -249,7 +249,6 @@ public sealed class VolumeBand : FrameworkElement
         new FrameworkPropertyMetadata(1L, FrameworkPropertyMetadataOptions.AffectsRender));
 
     private static readonly Brush Ink = new SolidColorBrush(Color.FromRgb(51, 65, 85));
-    private static readonly Brush Muted = new SolidColorBrush(Color.FromRgb(100, 116, 139));
     private static readonly Brush Seg = new SolidColorBrush(Color.FromRgb(16, 35, 63));
     private static readonly Brush Gap = new SolidColorBrush(Color.FromRgb(229, 231, 235));
 
@@ -263,10 +262,10 @@ public sealed class VolumeBand : FrameworkElement
     private static void OnVolumesChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
     {
         var band = (VolumeBand)d;
-        if (e.OldValue is System.Collections.Specialized.INotifyCollectionChanged old)
-            old.CollectionChanged -= band.OnCollectionChanged;
-        if (e.NewValue is System.Collections.Specialized.INotifyCollectionChanged inew)
-            inew.CollectionChanged += band.OnCollectionChanged;
+        if (e.OldValue is System.Collections.Specialized.INotifyCollectionChanged removed)
+            removed.CollectionChanged -= band.OnCollectionChanged;
+        if (e.NewValue is System.Collections.Specialized.INotifyCollectionChanged added)
+            added.CollectionChanged += band.OnCollectionChanged;
     }
 
     private void OnCollectionChanged(object? sender,
@@ -281,7 +280,7 @@ public sealed class VolumeBand : FrameworkElement
         if (Volumes is null || Total <= 0) return;
 
         var typeface = new Typeface(new FontFamily("Segoe UI"), FontStyles.Normal, FontWeights.Normal, FontStretches.Normal);
-        double ppd = VisualTreeHelper.GetDpi(this).PixelsPerDip;
+        double pixelsPerDip = VisualTreeHelper.GetDpi(this).PixelsPerDip;
         foreach (var v in Volumes.OfType<MapVolume>())
         {
             double x0 = v.Offset / (double)Total * w;
@@ -297,7 +296,7 @@ public sealed class VolumeBand : FrameworkElement
             var text = new FormattedText(
                 v.Label + "  ·  " + Fmt.Size(v.Length),
                 System.Globalization.CultureInfo.CurrentUICulture,
-                FlowDirection.LeftToRight, typeface, 12.0, Ink, ppd)
+                FlowDirection.LeftToRight, typeface, 12.0, Ink, pixelsPerDip)
             {
                 MaxTextWidth = maxW,
                 MaxLineCount = 1,
@@ -305,6 +304,5 @@ public sealed class VolumeBand : FrameworkElement
             };
             dc.DrawText(text, new Point(x0, 2));
         }
-        _ = Muted;
     }
 }

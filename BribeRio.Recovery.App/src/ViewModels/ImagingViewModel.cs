@@ -12,7 +12,7 @@ using BribeRio.Recovery.Core.Scanning;
 
 namespace BribeRio.Recovery.App.ViewModels;
 
-/// <summary>Obraz dysku (01): trzy stany w jednym ekranie — konfiguracja, imaging, efekt.</summary>
+/// <summary>Obraz dysku: trzy stany w jednym ekranie — konfiguracja, imaging, efekt.</summary>
 public sealed partial class ImagingViewModel : ObservableObject
 {
     private readonly MainViewModel _main;
@@ -167,9 +167,8 @@ public sealed partial class ImagingViewModel : ObservableObject
     {
         _cts?.Cancel();
         _pause.Resume();
-        var src = _source;
         // Navigation doesn't wait. The source is disposed once the cancelled run has let go of it.
-        _ = (_run ?? Task.CompletedTask).ContinueWith(_ => src.Dispose());
+        _ = (_run ?? Task.CompletedTask).ContinueWith(_ => _source.Dispose());
         _main.GoStart();
     }
 

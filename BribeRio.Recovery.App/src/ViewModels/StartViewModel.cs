@@ -198,12 +198,12 @@ public sealed partial class StartViewModel : ObservableObject
             }
             Removable.Add(row);
         }
-        var row0 = new DeviceRowVm { Info = ssd, Icon = IconFor(ssd) };
+        var ssdRow = new DeviceRowVm { Info = ssd, Icon = IconFor(ssd) };
         foreach (var p in ssd.Partitions)
         {
-            row0.Partitions.Add(new PartitionRowVm { Device = ssd, Part = p });
+            ssdRow.Partitions.Add(new PartitionRowVm { Device = ssd, Part = p });
         }
-        Internal.Add(row0);
+        Internal.Add(ssdRow);
         OnPropertyChanged(nameof(HasRemovable));
         // The demo preselects the first partition of the SD card.
         Select(Removable[0].Partitions[0]);

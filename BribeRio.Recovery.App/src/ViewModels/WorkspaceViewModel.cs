@@ -204,8 +204,8 @@ public sealed partial class WorkspaceViewModel : ObservableObject, IDisposable
             return;
         }
 
-        double p0 = Math.Clamp(p.Done / (double)p.Total, 0, 1);
-        Progress = p0;
+        double fraction = Math.Clamp(p.Done / (double)p.Total, 0, 1);
+        Progress = fraction;
 
         double elapsed = _rateWatch.Elapsed.TotalSeconds;
         if (elapsed > 1)
@@ -218,7 +218,7 @@ public sealed partial class WorkspaceViewModel : ObservableObject, IDisposable
             _rateWatch.Restart();
         }
 
-        string pct = (p0 * 100).ToString("0", Loc.Instance.Culture);
+        string pct = (fraction * 100).ToString("0", Loc.Instance.Culture);
         if (_phase == ScanPhase.DeepScan && p.BytesPerSecond > 0 && _rate > 0)
         {
             // The ETA uses the smoothed rate in units of Done per second, not BytesPerSecond: 500
@@ -372,7 +372,7 @@ public sealed partial class WorkspaceViewModel : ObservableObject, IDisposable
         _treeDirty = true;
     }
 
-    public void HoverLatest(ItemVm item) => MapHighlight = item?.Item ?? SelectedItem?.Item;
+    public void HoverLatest(ItemVm? item) => MapHighlight = item?.Item ?? SelectedItem?.Item;
 
     public void OnMapHover(MapRangeEventArgs? e)
     {
@@ -664,10 +664,10 @@ public sealed partial class WorkspaceViewModel : ObservableObject, IDisposable
 
     private void UpdateSelection()
     {
-        var checked2 = _all.Where(v => v.IsChecked).ToList();
-        HasChecked = checked2.Count > 0;
+        var checkedItems = _all.Where(v => v.IsChecked).ToList();
+        HasChecked = checkedItems.Count > 0;
         SelectionText = HasChecked
-            ? Loc.F("bar.selected", Fmt.Number(checked2.Count), Fmt.Size(checked2.Sum(v => v.Size)))
+            ? Loc.F("bar.selected", Fmt.Number(checkedItems.Count), Fmt.Size(checkedItems.Sum(v => v.Size)))
             : Loc.T("bar.none");
         UpdateTargetCheck();
         RecoverCommand.NotifyCanExecuteChanged();
@@ -812,8 +812,8 @@ public sealed partial class WorkspaceViewModel : ObservableObject, IDisposable
     {
         var dlg = new Win32.SaveFileDialog
         {
-            Filter = Loc.T("start.filterSessions") + "|*.oorecovery",
-            FileName = $"{SessionTitle()} {DateTime.Now:yyyy-MM-dd HH-mm}{".oorecovery"}",
+            Filter = Loc.T("start.filterSessions") + "|*" + SessionStore.Extension,
+            FileName = $"{SessionTitle()} {DateTime.Now:yyyy-MM-dd HH-mm}{SessionStore.Extension}",
         };
         if (dlg.ShowDialog() != true)
             return;
@@ -909,7 +909,7 @@ public sealed partial class WorkspaceViewModel : ObservableObject, IDisposable
     partial void OnSelectedItemChanged(ItemVm? value)
     {
         MapHighlight = value?.Item;
-        Preview.LoadAsync(value?.Item);
+        _ = Preview.LoadAsync(value?.Item);
     }
 
     public void Dispose()
@@ -922,8 +922,7 @@ public sealed partial class WorkspaceViewModel : ObservableObject, IDisposable
         _cts.Cancel();
         _exportCts?.Cancel();
         // Close once the engine and an export have let go of the source.
-        IBlockSource source = Source;
-        Task.WhenAll(_engineRun, _exportRun).ContinueWith(_ => source.Dispose());
+        Task.WhenAll(_engineRun, _exportRun).ContinueWith(_ => Source.Dispose());
     }
 
     // The engine calls from a background thread; list changes are posted to the UI thread.

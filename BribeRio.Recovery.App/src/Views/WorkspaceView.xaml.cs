@@ -22,7 +22,7 @@ public partial class WorkspaceView : UserControl
 
     private void OnLatestEnter(object sender, MouseEventArgs e) => Vm?.HoverLatest((ItemVm)((FrameworkElement)sender).DataContext);
 
-    private void OnLatestLeave(object sender, MouseEventArgs e) => Vm?.HoverLatest(null!);
+    private void OnLatestLeave(object sender, MouseEventArgs e) => Vm?.HoverLatest(null);
 
     private void OnLatestClick(object sender, MouseButtonEventArgs e)
     {
