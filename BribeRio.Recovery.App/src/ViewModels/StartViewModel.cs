@@ -501,7 +501,7 @@ public sealed partial class StartViewModel : ObservableObject
         var opts = SessionStore.OptionsOf(data);
         if (data.DeepScanDone)
         {
-            opts.DeepScan = false; // nothing left to do in phase 2
+            opts.DeepScan = false; // the deep scan has nothing left to do
         }
         var resume = new ScanResumeState
         {
